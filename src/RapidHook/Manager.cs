@@ -154,7 +154,7 @@ namespace RapidHook
 					string defaultFile = RapidHook.My.Settings.Default.set_defrepository;
 					string rname = Path.GetFileName(Path.GetDirectoryName(defaultFile));
 					WebRequest request = WebRequest.Create("http://" + rname + "/repoadd.php?f=" + array4[1]);
-					request.GetResponse();
+					request.GetResponse().Close();
 					Console.WriteLine("Added File to Repository.");
 				}
 				else if (array4.Count<string>() == 3)
@@ -162,7 +162,7 @@ namespace RapidHook
 					string defaultFile = array4[2];
 					string rname = Path.GetFileName(Path.GetDirectoryName(defaultFile));
 					WebRequest request = WebRequest.Create("http://" + rname + "/repoadd.php?f=" + array4[1]);
-					request.GetResponse();
+					request.GetResponse().Close();
 					Console.WriteLine("Added File to Repository.");
 				}
 				else
@@ -266,6 +266,7 @@ namespace RapidHook
 				WebClient clientI2 = new WebClient();
 				StreamReader readerI2 = new StreamReader(clientI2.OpenRead(repoloc));
 				string content = readerI2.ReadToEnd();
+				readerI2.Close();
 				string[] lines = content.Split(new string[]
 				{
 					"\r\n",
