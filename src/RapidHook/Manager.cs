@@ -39,7 +39,7 @@ namespace RapidHook
 		private static void HandleCommand()
 		{
 			Manager.command = "";
-			Manager.command = Console.ReadLine().ToLower();
+			Manager.command = (Console.ReadLine() ?? "exit").ToLower();
 			if (Manager.command == "exit")
 			{
 				Console.WriteLine("Exiting Application...");
@@ -149,25 +149,32 @@ namespace RapidHook
 				{
 					' '
 				});
-				if (array4.Count<string>() == 2)
+				try
 				{
-					string defaultFile = RapidHook.My.Settings.Default.set_defrepository;
-					string rname = Path.GetFileName(Path.GetDirectoryName(defaultFile));
-					WebRequest request = WebRequest.Create("http://" + rname + "/repoadd.php?f=" + array4[1]);
-					request.GetResponse().Close();
-					Console.WriteLine("Added File to Repository.");
+					if (array4.Count<string>() == 2)
+					{
+						string defaultFile = RapidHook.My.Settings.Default.set_defrepository;
+						string rname = Path.GetFileName(Path.GetDirectoryName(defaultFile));
+						WebRequest request = WebRequest.Create("http://" + rname + "/repoadd.php?f=" + Uri.EscapeDataString(array4[1]));
+						request.GetResponse().Close();
+						Console.WriteLine("Added File to Repository.");
+					}
+					else if (array4.Count<string>() == 3)
+					{
+						string defaultFile = array4[2];
+						string rname = Path.GetFileName(Path.GetDirectoryName(defaultFile));
+						WebRequest request = WebRequest.Create("http://" + rname + "/repoadd.php?f=" + Uri.EscapeDataString(array4[1]));
+						request.GetResponse().Close();
+						Console.WriteLine("Added File to Repository.");
+					}
+					else
+					{
+						Console.WriteLine("Unrecognized Command '" + Manager.command + "'");
+					}
 				}
-				else if (array4.Count<string>() == 3)
+				catch (Exception)
 				{
-					string defaultFile = array4[2];
-					string rname = Path.GetFileName(Path.GetDirectoryName(defaultFile));
-					WebRequest request = WebRequest.Create("http://" + rname + "/repoadd.php?f=" + array4[1]);
-					request.GetResponse().Close();
-					Console.WriteLine("Added File to Repository.");
-				}
-				else
-				{
-					Console.WriteLine("Unrecognized Command '" + Manager.command + "'");
+					Console.WriteLine("ERROR: Unable to add the file to the repository.");
 				}
 			}
 			else if (Manager.command == "clear")
@@ -284,6 +291,10 @@ namespace RapidHook
 					}
 					i++;
 				}
+				if (i > lines.Count<string>() - 1)
+				{
+					Console.WriteLine("ERROR: Unable to get/locate the specified file. Does it exist in this repository?");
+				}
 				clientI2.Dispose();
 			}
 			catch (Exception)
@@ -314,8 +325,17 @@ namespace RapidHook
 
 		private static void ProgressComplete(object sender, AsyncCompletedEventArgs e)
 		{
-			Console.WriteLine("Completed Download.");
-			Manager.Home();
+			if (e.Error != null)
+			{
+				Manager.lastdownload = null;
+				Console.WriteLine("ERROR: Failed attempting to get file.");
+			}
+			else
+			{
+				Console.WriteLine("Completed Download.");
+			}
+			Console.WriteLine();
+			Console.Write("RapidHook\\" + Environment.UserName + ":>");
 		}
 	}
 }

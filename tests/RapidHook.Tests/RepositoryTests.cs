@@ -1,4 +1,7 @@
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 namespace RapidHook.Tests
@@ -26,6 +29,32 @@ namespace RapidHook.Tests
 				string folder = Path.Combine(RapidHookRun.NewFolder(), "new");
 				RepositoryTests.Get(run, "notes", folder, repo);
 				Assert.Equal("served bytes", File.ReadAllText(Path.Combine(folder, "notes.txt")));
+				// The next command waits for a get that is still reading its repository.
+				TcpListener slow = new TcpListener(IPAddress.Loopback, 0);
+				slow.Start();
+				run.Send("get notes " + folder + " http://127.0.0.1:" + ((IPEndPoint)slow.LocalEndpoint).Port + "/testrepo.txt");
+				TcpClient held = slow.AcceptTcpClient();
+				run.Send("about");
+				Thread.Sleep(1000);
+				held.Close();
+				slow.Stop();
+				Assert.DoesNotContain("---------ABOUT---------", run.Expect("ERROR: Unable to get/locate the specified file."));
+				run.Expect("---------ABOUT---------");
+			}
+		}
+
+		[Fact]
+		public void GetOfAFileTheServerLacksPrintsTheError()
+		{
+			using (RepoServer repo = new RepoServer())
+			using (RapidHookRun run = new RapidHookRun(this.dataHome))
+			{
+				File.WriteAllText(Path.Combine(repo.Folder, "testrepo.txt"), "lost|" + repo.Url.Replace("testrepo", "lost"));
+				string folder = RapidHookRun.NewFolder();
+				run.Send("get lost " + folder + " " + repo.Url);
+				Assert.DoesNotContain("Completed Download.", run.Expect("ERROR: Failed attempting to get file."));
+				run.Expect(RapidHookRun.Prompt);
+				Assert.Contains("There was an error launching the file.", run.Do("sld"));
 			}
 		}
 
@@ -47,6 +76,7 @@ namespace RapidHook.Tests
 			{
 				File.WriteAllText(Path.Combine(repo.Folder, "added.txt"), "added bytes");
 				string line = "added|" + repo.Url.Replace("testrepo", "added");
+				Assert.Contains("ERROR: Unable to add the file to the repository.", run.Do("add " + line + " http://127.0.0.1:" + RepoServer.FreePort() + "/testrepo.txt"));
 				Assert.Contains("Added File to Repository.", run.Do("add " + line + " " + repo.Url));
 				Assert.Equal(line + "\n", File.ReadAllText(Path.Combine(repo.Folder, "testrepo.txt")));
 				string folder = RapidHookRun.NewFolder();
