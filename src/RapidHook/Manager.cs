@@ -270,10 +270,10 @@ namespace RapidHook
 		{
 			try
 			{
-				WebClient clientI2 = new WebClient();
-				StreamReader readerI2 = new StreamReader(clientI2.OpenRead(repoloc));
-				string content = readerI2.ReadToEnd();
-				readerI2.Close();
+				WebClient client = new WebClient();
+				StreamReader reader = new StreamReader(client.OpenRead(repoloc));
+				string content = reader.ReadToEnd();
+				reader.Close();
 				string[] lines = content.Split(new string[]
 				{
 					"\r\n",
@@ -295,7 +295,7 @@ namespace RapidHook
 				{
 					Console.WriteLine("ERROR: Unable to get/locate the specified file. Does it exist in this repository?");
 				}
-				clientI2.Dispose();
+				client.Dispose();
 			}
 			catch (Exception)
 			{
