@@ -63,15 +63,15 @@ namespace RapidHook
 			}
 			else if (Manager.command.StartsWith("set downloads loc"))
 			{
-				string[] array = Manager.command.Split(new char[]
+				string[] words = Manager.command.Split(new char[]
 				{
 					' '
 				});
-				if (array.Count<string>() == 4)
+				if (words.Count<string>() == 4)
 				{
-					RapidHook.My.Settings.Default.set_defdownloc = array[3];
+					RapidHook.My.Settings.Default.set_defdownloc = words[3];
 					RapidHook.My.Settings.Default.Save();
-					Console.WriteLine("Set Default Download Location to '" + array[3] + "'");
+					Console.WriteLine("Set Default Download Location to '" + words[3] + "'");
 				}
 				else
 				{
@@ -92,15 +92,15 @@ namespace RapidHook
 			}
 			else if (Manager.command.StartsWith("sdl"))
 			{
-				string[] array2 = Manager.command.Split(new char[]
+				string[] words = Manager.command.Split(new char[]
 				{
 					' '
 				});
-				if (array2.Count<string>() == 2)
+				if (words.Count<string>() == 2)
 				{
-					RapidHook.My.Settings.Default.set_defdownloc = array2[1];
+					RapidHook.My.Settings.Default.set_defdownloc = words[1];
 					RapidHook.My.Settings.Default.Save();
-					Console.WriteLine("Set Default Download Location to '" + array2[1] + "'");
+					Console.WriteLine("Set Default Download Location to '" + words[1] + "'");
 				}
 				else
 				{
@@ -114,29 +114,29 @@ namespace RapidHook
 			}
 			else if (Manager.command.StartsWith("get"))
 			{
-				string[] array3 = Manager.command.Split(new char[]
+				string[] words = Manager.command.Split(new char[]
 				{
 					' '
 				});
-				if (array3.Count<string>() == 2)
+				if (words.Count<string>() == 2)
 				{
-					Manager.GetFileFromRepo(array3[1], RapidHook.My.Settings.Default.set_defrepository, RapidHook.My.Settings.Default.set_defdownloc);
+					Manager.GetFileFromRepo(words[1], RapidHook.My.Settings.Default.set_defrepository, RapidHook.My.Settings.Default.set_defdownloc);
 				}
-				else if (array3.Count<string>() == 3)
+				else if (words.Count<string>() == 3)
 				{
-					if (!Directory.Exists(array3[2]))
+					if (!Directory.Exists(words[2]))
 					{
-						Directory.CreateDirectory(array3[2]);
+						Directory.CreateDirectory(words[2]);
 					}
-					Manager.GetFileFromRepo(array3[1], RapidHook.My.Settings.Default.set_defrepository, array3[2]);
+					Manager.GetFileFromRepo(words[1], RapidHook.My.Settings.Default.set_defrepository, words[2]);
 				}
-				else if (array3.Count<string>() == 4)
+				else if (words.Count<string>() == 4)
 				{
-					if (!Directory.Exists(array3[2]))
+					if (!Directory.Exists(words[2]))
 					{
-						Directory.CreateDirectory(array3[2]);
+						Directory.CreateDirectory(words[2]);
 					}
-					Manager.GetFileFromRepo(array3[1], array3[3], array3[2]);
+					Manager.GetFileFromRepo(words[1], words[3], words[2]);
 				}
 				else
 				{
@@ -145,25 +145,25 @@ namespace RapidHook
 			}
 			else if (Manager.command.StartsWith("add"))
 			{
-				string[] array4 = Manager.command.Split(new char[]
+				string[] words = Manager.command.Split(new char[]
 				{
 					' '
 				});
 				try
 				{
-					if (array4.Count<string>() == 2)
+					if (words.Count<string>() == 2)
 					{
 						string defaultFile = RapidHook.My.Settings.Default.set_defrepository;
 						string rname = Path.GetFileName(Path.GetDirectoryName(defaultFile));
-						WebRequest request = WebRequest.Create("http://" + rname + "/repoadd.php?f=" + Uri.EscapeDataString(array4[1]));
+						WebRequest request = WebRequest.Create("http://" + rname + "/repoadd.php?f=" + Uri.EscapeDataString(words[1]));
 						request.GetResponse().Close();
 						Console.WriteLine("Added File to Repository.");
 					}
-					else if (array4.Count<string>() == 3)
+					else if (words.Count<string>() == 3)
 					{
-						string defaultFile = array4[2];
+						string defaultFile = words[2];
 						string rname = Path.GetFileName(Path.GetDirectoryName(defaultFile));
-						WebRequest request = WebRequest.Create("http://" + rname + "/repoadd.php?f=" + Uri.EscapeDataString(array4[1]));
+						WebRequest request = WebRequest.Create("http://" + rname + "/repoadd.php?f=" + Uri.EscapeDataString(words[1]));
 						request.GetResponse().Close();
 						Console.WriteLine("Added File to Repository.");
 					}
@@ -231,21 +231,21 @@ namespace RapidHook
 			}
 			else if (Manager.command.StartsWith("view"))
 			{
-				string[] array5 = Manager.command.Split(new char[]
+				string[] words = Manager.command.Split(new char[]
 				{
 					' '
 				});
-				if (array5.Count<string>() == 3)
+				if (words.Count<string>() == 3)
 				{
-					if (array5[1] == "default" && array5[2] == "repo")
+					if (words[1] == "default" && words[2] == "repo")
 					{
 						Console.WriteLine("Default Repository: " + RapidHook.My.Settings.Default.set_defrepository);
 					}
-					else if (array5[1] == "default" && array5[2] == "downloadloc")
+					else if (words[1] == "default" && words[2] == "downloadloc")
 					{
 						Console.WriteLine("Default Download Location: " + RapidHook.My.Settings.Default.set_defdownloc);
 					}
-					else if (array5[1] == "startup" && array5[2] == "path")
+					else if (words[1] == "startup" && words[2] == "path")
 					{
 						Console.WriteLine("Startup Location: " + Application.StartupPath);
 					}
