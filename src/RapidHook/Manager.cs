@@ -38,7 +38,6 @@ namespace RapidHook
 
 		private static void HandleCommand()
 		{
-			Manager.command = "";
 			Manager.command = (Console.ReadLine() ?? "exit").ToLower();
 			if (Manager.command == "exit")
 			{
